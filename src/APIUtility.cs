@@ -199,14 +199,14 @@ namespace CyveLia.AnalyticsAPI.Qlik
                     else
                     {
                         // Any status other than Executing, Queued or Completed stops polling at
-                        // once. Tables already collected are not returned; Response is left at its
-                        // default.
+                        // once, with an empty Response as a failed create gives.
                         var xDataDirectRequestKey = statusResponse.Headers.FirstOrDefault(h => h.Key.ToLowerInvariant() == XDataDirectRequestKeyName).Value?.First();
                         QvxLog.Log(QvxLogFacility.Application, QvxLogSeverity.Notice, $"Calculation failed to complete. Status: {batchCalculation.status}. X-DataDirect-Request-Key: {xDataDirectRequestKey}");
                         return new APIResponse<Dictionary<string, List<Table>>>
                         {
                             Status = ResponseStatus.Failed,
                             Error = $"Calculation failed to complete. Status: {batchCalculation.status}. X-DataDirect-Request-Key: {xDataDirectRequestKey}",
+                            Response = tables
                         };
                     }
                 }
