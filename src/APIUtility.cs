@@ -114,8 +114,7 @@ namespace CyveLia.AnalyticsAPI.Qlik
             bool hasErrorCalculations = false;
             string calculationErrorMsg = "";
             // The loop keeps polling while no status has been read yet or the service reports
-            // Executing or Queued. An unsuccessful status response leaves the status unchanged, so
-            // the loop goes round again.
+            // Executing or Queued. An unsuccessful status response stops polling as a failure.
             while (string.IsNullOrWhiteSpace(status) || status == "Executing" || status == "Queued")
             {
                 var statusResponse = await GetCalculationStatus(locationHeader);
@@ -209,6 +208,17 @@ namespace CyveLia.AnalyticsAPI.Qlik
                             Response = tables
                         };
                     }
+                }
+                else
+                {
+                    var xDataDirectRequestKey = statusResponse.Headers.FirstOrDefault(h => h.Key.ToLowerInvariant() == XDataDirectRequestKeyName).Value?.First();
+                    QvxLog.Log(QvxLogFacility.Application, QvxLogSeverity.Error, $"Error in getting calculation status. Status:{(int)statusResponse.StatusCode}, X-DataDirect-Request-Key: {xDataDirectRequestKey}, Reason: {await statusResponse.Content.ReadAsStringAsync()}");
+                    return new APIResponse<Dictionary<string, List<Table>>>
+                    {
+                        Status = ResponseStatus.Failed,
+                        Error = $"Error getting calculation status. Key: {xDataDirectRequestKey} Reason:" + await statusResponse.Content.ReadAsStringAsync(),
+                        Response = tables
+                    };
                 }
             }
 

@@ -40,10 +40,9 @@ namespace CyveLia.AnalyticsAPI.Qlik
                 {
                     myRow = new QvxDataRow();
                     int columnPosition = 0;
-                    // Columns are looked up by the string keys "0", "1", ... up to the row's key
-                    // count, so a row with more keys than the definition has columns throws on
-                    // qvxFields.
-                    for (; columnPosition < dataRow.Keys.Count; columnPosition++)
+                    // Columns are looked up by the string keys "0", "1", ... for each column of
+                    // the definition; other keys in the row are not read.
+                    for (; columnPosition < qvxFields.Count; columnPosition++)
                     {
                         // A missing key leaves value null, which stores a null for that column
                         // rather than failing.

@@ -67,7 +67,8 @@ namespace CyveLia.AnalyticsAPI.Qlik
                 List<string> resultLocations = JsonConvert.DeserializeObject<List<string>>(resultLocationsJson);
 
                 List<Table> listBisonTables = new List<Table>();
-                bool resultLocsMissing = false;
+                // With no stored location there is nothing to fetch, so the calculation is run.
+                bool resultLocsMissing = resultLocations.Count == 0;
                 // Each location is fetched in turn and tables from all of them are combined.
                 foreach (string resultLocation in resultLocations)
                 {

@@ -159,13 +159,15 @@ namespace CyveLia.AnalyticsAPI.Qlik.Tests
         }
 
         [Fact]
-        public void LoadRerunsThePostBodyWhenAResultLocationIsGone()
+        public void LoadRerunsThePostBodyWhenAResultLocationIsGoneOrNoneIsStored()
         {
             JObject preview = Call("getTablesMetada", User, Password, TwoUnits);
             string name = (string)((JObject)preview["response"]).Properties().First().Value[0]["name"];
-            QvxConnection connection = Connect(new[] { "http://localhost:5080/analytics/engines/v2/results/GONE" }, preview);
-
-            Assert.Equal(2, connection.ExtractQuery("SELECT * FROM " + name, connection.MTables).Rows.Count());
+            foreach (string[] resultLocations in new[] { new[] { "http://localhost:5080/analytics/engines/v2/results/GONE" }, new string[0] })
+            {
+                QvxConnection connection = Connect(resultLocations, preview);
+                Assert.Equal(2, connection.ExtractQuery("SELECT * FROM " + name, connection.MTables).Rows.Count());
+            }
         }
     }
 }

@@ -91,13 +91,13 @@ namespace CyveLia.AnalyticsAPI.Qlik.Tests
         }
 
         [Fact]
-        public void ConverterLoadsANullForAMissingColumnKey()
+        public void ConverterLoadsANullForAMissingColumnKeyAndEveryRowBesideAnExtraKey()
         {
-            var table = JsonConvert.DeserializeObject<Table>("{'definition':{'name':'T','columns':[{'name':'A'},{'name':'B'},{'name':'C'}]},'datarows':[{'0':'a','2':'c'}]}");
+            var table = JsonConvert.DeserializeObject<Table>("{'definition':{'name':'T','columns':[{'name':'A'},{'name':'B'},{'name':'C'}]},'datarows':[{'0':'a','2':'c'},{'0':'d','1':'e','2':'f','3':'x'},{'0':'g'}]}");
             QvxTable qvxTable = BisonToQlikConverter.Convert(table);
-            QvxDataRow row = qvxTable.GetRows().Single();
-            Assert.Equal("a", row[qvxTable.Fields[0]]);
-            Assert.Null(row[qvxTable.Fields[1]]);
+            QvxDataRow[] rows = qvxTable.GetRows().ToArray();
+            Assert.Equal(3, rows.Length);
+            Assert.Equal(new[] { "a", null, "c" }, qvxTable.Fields.Select(field => rows[0][field]));
         }
     }
 }
