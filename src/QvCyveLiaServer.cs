@@ -66,55 +66,45 @@ namespace CyveLia.AnalyticsAPI.Qlik
 
                     //user password properties    
                     case "validateCredentials":
-                        APIUtility apiUtility0 = new APIUtility(userParameters[0], userParameters[1]);
-                        response = new Info { qMessage = JsonConvert.SerializeObject(apiUtility0.ValidateCredentials().Result)};
+                        response = new Info { qMessage = JsonConvert.SerializeObject(new APIUtility(userParameters[0], userParameters[1]).ValidateCredentials().Result)};
                         break;
 
                     //Analytics API properties/db metadata calls
                     case "getPAComponents":
-                        APIUtility apiUtility1 = new APIUtility(userParameters[0], userParameters[1]);
-                        response = new Info { qMessage = JsonConvert.SerializeObject(apiUtility1.GetPAComponents(userParameters[2]).Result) };                           
+                        response = new Info { qMessage = JsonConvert.SerializeObject(new APIUtility(userParameters[0], userParameters[1]).GetPAComponents(userParameters[2]).Result) };                           
                         break;
 
                     case "getPAComponentDetails":
-                        APIUtility apiUtility2 = new APIUtility(userParameters[0], userParameters[1]);
-                        response = new Info { qMessage = JsonConvert.SerializeObject(apiUtility2.GetPAComponentDetails(userParameters[2]).Result) };                           
+                        response = new Info { qMessage = JsonConvert.SerializeObject(new APIUtility(userParameters[0], userParameters[1]).GetPAComponentDetails(userParameters[2]).Result) };                           
                         break;
 
                     case "getSPARComponents":
-                        APIUtility apiUtility3 = new APIUtility(userParameters[0], userParameters[1]);
-                        response = new Info { qMessage = JsonConvert.SerializeObject(apiUtility3.GetSPARComponents(userParameters[2]).Result) };                       
+                        response = new Info { qMessage = JsonConvert.SerializeObject(new APIUtility(userParameters[0], userParameters[1]).GetSPARComponents(userParameters[2]).Result) };                       
                         break;
 
                     case "getVaultComponents":
-                        APIUtility apiUtility4 = new APIUtility(userParameters[0], userParameters[1]);
-                        response = new Info { qMessage = JsonConvert.SerializeObject(apiUtility4.GetVaultComponents(userParameters[2]).Result) };
+                        response = new Info { qMessage = JsonConvert.SerializeObject(new APIUtility(userParameters[0], userParameters[1]).GetVaultComponents(userParameters[2]).Result) };
                         break;
 
                     case "getPAFrequencies":
-                        APIUtility apiUtility5 = new APIUtility(userParameters[0], userParameters[1]);
-                        response = new Info { qMessage = JsonConvert.SerializeObject(apiUtility5.GetPAFrequencies().Result) };
+                        response = new Info { qMessage = JsonConvert.SerializeObject(new APIUtility(userParameters[0], userParameters[1]).GetPAFrequencies().Result) };
                         break;
 
                     case "getSPARFrequencies":
-                        APIUtility apiUtility6 = new APIUtility(userParameters[0], userParameters[1]);
-                        response = new Info { qMessage = JsonConvert.SerializeObject(apiUtility6.GetSPARFrequencies().Result) };
+                        response = new Info { qMessage = JsonConvert.SerializeObject(new APIUtility(userParameters[0], userParameters[1]).GetSPARFrequencies().Result) };
                         break;
 
                     case "getVaultFrequencies":
-                        APIUtility apiUtility7 = new APIUtility(userParameters[0], userParameters[1]);
-                        response = new Info { qMessage = JsonConvert.SerializeObject(apiUtility7.GetVaultFrequencies().Result) };
+                        response = new Info { qMessage = JsonConvert.SerializeObject(new APIUtility(userParameters[0], userParameters[1]).GetVaultFrequencies().Result) };
                         break;
 
                     case "getVaultComponentDetails":
-                        APIUtility apiUtility8 = new APIUtility(userParameters[0], userParameters[1]);
-                        response = new Info { qMessage = JsonConvert.SerializeObject(apiUtility8.GetVaultComponentDetails(userParameters[2]).Result) };
+                        response = new Info { qMessage = JsonConvert.SerializeObject(new APIUtility(userParameters[0], userParameters[1]).GetVaultComponentDetails(userParameters[2]).Result) };
                         break;
 
 
                     case "getVaultConfigurations":
-                        APIUtility apiUtility9 = new APIUtility(userParameters[0], userParameters[1]);
-                        response = new Info { qMessage = JsonConvert.SerializeObject(apiUtility9.GetVaultConfigurations(userParameters[2]).Result) };
+                        response = new Info { qMessage = JsonConvert.SerializeObject(new APIUtility(userParameters[0], userParameters[1]).GetVaultConfigurations(userParameters[2]).Result) };
                         break;
 
                     //Test metadata call without executing a running query, only getting metadata
