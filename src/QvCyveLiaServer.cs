@@ -184,7 +184,7 @@ namespace CyveLia.AnalyticsAPI.Qlik
 
             if (tablesMetadataJson != null)
             {
-                var deserialisedTablesDefinition = JsonConvert.DeserializeObject<IList<TableDefinition>>(tablesMetadataJson.ToString());
+                var deserialisedTablesDefinition = JsonConvert.DeserializeObject<IList<TableDefinition>>(tablesMetadataJson);
 
                 foreach (TableDefinition tableDefinition in deserialisedTablesDefinition)
                 {
