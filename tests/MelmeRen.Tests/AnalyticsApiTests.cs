@@ -43,7 +43,7 @@ namespace CyveLia.AnalyticsAPI.Qlik.Tests
     }
 
     /// <summary>
-    /// The jobs that call CyveLia, through HandleJsonRequest and ExtractQuery as MelmeRen joins them.
+    /// The calls to CyveLia, through HandleJsonRequest and ExtractQuery as MelmeRen joins them.
     /// </summary>
     public class AnalyticsApiTests : IClassFixture<AnalyticsApiFixture>
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace CyveLia.AnalyticsAPI.Qlik.Tests
 {
     /// <summary>
-    /// The jobs that need no CyveLia call: start, connect dialog, data selection and errors.
+    /// What MelmeRen does without a CyveLia call: start, connect dialog, data selection and errors.
     /// </summary>
     public class ConnectorTests
     {
